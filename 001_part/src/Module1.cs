@@ -121,6 +121,7 @@ internal unsafe partial class Module1
 
     internal static int HddOpen(CHdd* hdd)
     {
+        ee = fopen("hdd.bin", "wb");
         return 1;
     }
 

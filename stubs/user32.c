@@ -1,0 +1,10 @@
+/* Stands in, off Windows, for Windows' user32: ExitWindowsEx prints the flags and reason it was
+   asked for and shuts nothing down. */
+#include <stdio.h>
+
+int ExitWindowsEx(unsigned int flags, unsigned int reason)
+{
+    printf("ExitWindowsEx(flags 0x%x, reason %u)\n", flags, reason);
+    fflush(stdout);
+    return 1;
+}
