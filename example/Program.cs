@@ -9,8 +9,6 @@ namespace example
             short status;
             Console.WriteLine("UWF status: " + Module1.WSGetStatusUWF(&status) + " " + status);
             Console.WriteLine("UWF on for C: " + Module1.WSEnableUWF(WS_DRIVE_LETTER.C, 1) + ", pending " + Module1.UWFIsUwfCommandPending());
-            Console.WriteLine("HORM on: " + Module1.WSActivateHORM(1));
-            Console.WriteLine("HORM status: " + Module1.WSGetStatusHORM(&status) + " " + status);
 
             CHdd hdd;
             byte* records = stackalloc byte[] { (byte)'B', (byte)'D' };
@@ -18,9 +16,6 @@ namespace example
             Module1.HddOpen(&hdd);
             Console.WriteLine("hdd.bin writes: " + Module1.HddWrite(&hdd, 0, records, 1) + " " + Module1.HddWrite(&hdd, 1, records + 1, 1));
             Module1.HddClose(&hdd);
-
-            Console.WriteLine("B is data: " + Module1.IsDataRecord(Module1.GetSformatRecord((CSFormatTool*)records)));
-            Console.WriteLine("D is data: " + Module1.IsDataRecord(Module1.GetSformatRecord((CSFormatTool*)(records + 1))));
         }
     }
 }

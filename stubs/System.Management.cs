@@ -47,6 +47,7 @@ namespace System.Management
         {
             ["Enable"] = ("NextEnabled", true), ["Disable"] = ("NextEnabled", false),
             ["EnableHORM"] = ("HORMEnabled", true), ["DisableHORM"] = ("HORMEnabled", false),
+            ["CommitDisableLive"] = ("CurrentEnabled", false),
             ["Protect"] = ("Protected", true), ["Unprotect"] = ("Protected", false)
         };
 

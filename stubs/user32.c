@@ -1,5 +1,4 @@
-/* Stands in, off Windows, for Windows' user32: ExitWindowsEx prints the flags and reason it was
-   asked for and shuts nothing down. */
+/* Stands in, off Windows, for user32: ExitWindowsEx prints its arguments and shuts nothing down. */
 #include <stdio.h>
 
 int ExitWindowsEx(unsigned int flags, unsigned int reason)

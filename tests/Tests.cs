@@ -1,4 +1,5 @@
 using System.IO;
+using System.Management;
 using System.Reflection;
 using Xunit;
 
@@ -27,11 +28,15 @@ public unsafe class Tests
     }
 
     [Fact]
-    public void CommitAndDisableLiveClearsPending()
+    public void CommitAndDisableLiveTurnsTheFilterOffNow()
     {
+        ManagementBaseObject filter = new ManagementClass(null, "UWF_Filter", null).GetInstances().GetEnumerator().Current;
+        filter.Properties["CurrentEnabled"] = true;
         Module1.WSEnableUWF(WS_DRIVE_LETTER.C, 1);
-        Assert.Equal(UWF_ERR.Success, Module1.WSCommitAndDisableLiveUWF(WS_DRIVE_LETTER.C, 0));
         Assert.Equal(0, Module1.UWFIsUwfCommandPending());
+        Assert.Equal(UWF_ERR.Success, Module1.WSCommitAndDisableLiveUWF(WS_DRIVE_LETTER.C, 1));
+        Assert.False((bool)filter.GetPropertyValue("CurrentEnabled"));
+        Assert.Equal(1, Module1.UWFIsUwfCommandPending());
     }
 
     [Fact]

@@ -94,10 +94,14 @@ internal unsafe partial class Module1
 
     internal static UWF_ERR UWFActivateHORM(short activate)
     {
+        return UWFInvokeFilter(activate == 0 ? "DisableHORM" : "EnableHORM");
+    }
+
+    private static UWF_ERR UWFInvokeFilter(string methodName)
+    {
         UWF_ERR result = UWF_ERR.Failed;
         try
         {
-            string methodName = activate == 0 ? "DisableHORM" : "EnableHORM";
             foreach (ManagementObject filter in UWFInstances(UwfFilterClass))
             {
                 filter.InvokeMethod(methodName, (ManagementBaseObject)null, (InvokeMethodOptions)null);

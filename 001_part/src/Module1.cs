@@ -90,7 +90,7 @@ internal unsafe partial class Module1
     internal static int UWFIsUwfCommandPending()
     {
         // Any WMI failure or missing instance yields 0, the same answer as "no change pending".
-        bool nextEnabled = false;
+        bool pending = false;
         try
         {
             ManagementClass filterClass = new ManagementClass(new ManagementScope(UwfNamespace).Path.Path, UwfFilterClass, (ObjectGetOptions)null);
@@ -100,7 +100,8 @@ internal unsafe partial class Module1
                 {
                     // NextEnabled is the state the filter takes after the next restart, so it can
                     // differ from CurrentEnabled until then.
-                    nextEnabled = (bool)((ManagementObject)instances.Current).GetPropertyValue("NextEnabled");
+                    ManagementObject filter = (ManagementObject)instances.Current;
+                    pending = (bool)filter.GetPropertyValue("NextEnabled") != (bool)filter.GetPropertyValue("CurrentEnabled");
                 }
             }
         }
@@ -111,7 +112,7 @@ internal unsafe partial class Module1
         {
         }
 
-        return nextEnabled ? 1 : 0;
+        return pending ? 1 : 0;
     }
 
     internal static CHdd* HddConstruct(CHdd* hdd, uint lpIOAddress)
@@ -186,9 +187,12 @@ internal unsafe partial class Module1
 
     internal static UWF_ERR WSCommitAndDisableLiveUWF(WS_DRIVE_LETTER drive, short enableAfter)
     {
-        // This runs the same two steps as WSEnableUWF, with enableAfter driving both the volume
-        // and the filter-wide switch.
+        // The overlay is committed and the filter turned off live; enableAfter sets the next session.
         UWF_ERR result = UWFSetVolumeUWF((UWF_DRIVE_LETTER)drive, enableAfter);
+        if (result == UWF_ERR.Success)
+        {
+            result = UWFInvokeFilter("CommitDisableLive");
+        }
         if (result == UWF_ERR.Success)
         {
             result = UWFEnableUWF(enableAfter);
