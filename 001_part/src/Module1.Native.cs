@@ -19,7 +19,7 @@ internal struct _iobuf { }
 internal unsafe partial class Module1
 {
     // The disk image stream, opened by HddOpen.
-    internal static _iobuf* ee;
+    internal static _iobuf* hddFile;
 
     // The loader dialog class's one message map, shared by every dialog.
     private static readonly AFX_MSGMAP* messageMap = (AFX_MSGMAP*)NativeMemory.AllocZeroed((nuint)sizeof(AFX_MSGMAP));
@@ -36,7 +36,7 @@ internal unsafe partial class Module1
     [DllImport("user32")]
     private static extern int ExitWindowsEx(uint flags, uint reason);
 
-    internal static AFX_MSGMAP* of()
+    internal static AFX_MSGMAP* GetThisMessageMap()
     {
         return messageMap;
     }

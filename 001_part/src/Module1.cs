@@ -122,7 +122,7 @@ internal unsafe partial class Module1
 
     internal static int HddOpen(CHdd* hdd)
     {
-        ee = fopen("hdd.bin", "wb");
+        hddFile = fopen("hdd.bin", "wb");
         return 1;
     }
 
@@ -131,10 +131,10 @@ internal unsafe partial class Module1
         int result = 1;
         // Data is appended sequentially to the open stream; dwOffset is not used to position the
         // write.
-        if (ee != null)
+        if (hddFile != null)
         {
             // The count returned by fwrite is not checked, so a short write still returns 1.
-            fwrite(pData, 1ul, nSize, ee);
+            fwrite(pData, 1ul, nSize, hddFile);
         }
         else
         {
@@ -145,9 +145,9 @@ internal unsafe partial class Module1
 
     internal static int HddClose(CHdd* hdd)
     {
-        if (ee != null)
+        if (hddFile != null)
         {
-            fclose(ee);
+            fclose(hddFile);
         }
         return 1;
     }
@@ -229,6 +229,6 @@ internal unsafe partial class Module1
 
     internal static AFX_MSGMAP* GetLoaderDlgMessageMap(CLoaderDlg* dialog)
     {
-        return of();
+        return GetThisMessageMap();
     }
 }
