@@ -15,21 +15,6 @@ namespace System.Management
 
     internal class InvokeMethodOptions { }
 
-    internal class ManagementPath
-    {
-        public string Path;
-    }
-
-    internal class ManagementScope
-    {
-        public ManagementPath Path = new ManagementPath();
-
-        public ManagementScope(string path)
-        {
-            Path.Path = path;
-        }
-    }
-
     internal class ManagementBaseObject
     {
         internal Dictionary<string, object> Properties = new Dictionary<string, object>();

@@ -48,7 +48,7 @@ internal unsafe partial class Module1
 
     private static ManagementObjectCollection UWFInstances(string className)
     {
-        return new ManagementClass(new ManagementScope(UwfNamespace).Path.Path, className, (ObjectGetOptions)null).GetInstances();
+        return new ManagementClass(UwfNamespace, className, null).GetInstances();
     }
 
     private static UWF_ERR UWFError(ManagementException ex)
@@ -75,7 +75,7 @@ internal unsafe partial class Module1
             {
                 if ((string)volume.GetPropertyValue("DriveLetter") == driveLetter && !(bool)volume.GetPropertyValue("CurrentSession"))
                 {
-                    volume.InvokeMethod(enabled == 0 ? "Unprotect" : "Protect", (ManagementBaseObject)null, (InvokeMethodOptions)null);
+                    volume.InvokeMethod(enabled == 0 ? "Unprotect" : "Protect", null, null);
                     result = UWF_ERR.Success;
                     break;
                 }
@@ -104,7 +104,7 @@ internal unsafe partial class Module1
         {
             foreach (ManagementObject filter in UWFInstances(UwfFilterClass))
             {
-                filter.InvokeMethod(methodName, (ManagementBaseObject)null, (InvokeMethodOptions)null);
+                filter.InvokeMethod(methodName, null, null);
                 result = UWF_ERR.Success;
                 break;
             }

@@ -21,14 +21,14 @@ internal unsafe partial class Module1
         try
         {
             *status = 0;
-            ManagementClass filterClass = new ManagementClass(new ManagementScope(UwfNamespace).Path.Path, UwfFilterClass, (ObjectGetOptions)null);
+            ManagementClass filterClass = new ManagementClass(UwfNamespace, UwfFilterClass, null);
             using (ManagementObjectCollection.ManagementObjectEnumerator instances = filterClass.GetInstances().GetEnumerator())
             {
                 // Only the first UWF_Filter instance is read; if none exists, status stays 0 and
                 // the result stays Failed.
                 if (instances.MoveNext())
                 {
-                    bool enabled = (bool)((ManagementObject)instances.Current).GetPropertyValue("CurrentEnabled");
+                    bool enabled = (bool)instances.Current.GetPropertyValue("CurrentEnabled");
                     *status = (short)(enabled ? 1 : 0);
                     result = UWF_ERR.Success;
                 }
@@ -57,12 +57,12 @@ internal unsafe partial class Module1
         {
             // Any nonzero value selects Enable; only exactly 0 selects Disable.
             string methodName = enabled == 0 ? "Disable" : "Enable";
-            ManagementClass filterClass = new ManagementClass(new ManagementScope(UwfNamespace).Path.Path, UwfFilterClass, (ObjectGetOptions)null);
+            ManagementClass filterClass = new ManagementClass(UwfNamespace, UwfFilterClass, null);
             using (ManagementObjectCollection.ManagementObjectEnumerator instances = filterClass.GetInstances().GetEnumerator())
             {
                 if (instances.MoveNext())
                 {
-                    ((ManagementObject)instances.Current).InvokeMethod(methodName, (ManagementBaseObject)null, (InvokeMethodOptions)null);
+                    ((ManagementObject)instances.Current).InvokeMethod(methodName, null, null);
                     // Success here only means the method call raised no exception; the value the
                     // WMI method returns is not inspected.
                     result = UWF_ERR.Success;
@@ -93,14 +93,14 @@ internal unsafe partial class Module1
         bool pending = false;
         try
         {
-            ManagementClass filterClass = new ManagementClass(new ManagementScope(UwfNamespace).Path.Path, UwfFilterClass, (ObjectGetOptions)null);
+            ManagementClass filterClass = new ManagementClass(UwfNamespace, UwfFilterClass, null);
             using (ManagementObjectCollection.ManagementObjectEnumerator instances = filterClass.GetInstances().GetEnumerator())
             {
                 if (instances.MoveNext())
                 {
                     // NextEnabled is the state the filter takes after the next restart, so it can
                     // differ from CurrentEnabled until then.
-                    ManagementObject filter = (ManagementObject)instances.Current;
+                    ManagementBaseObject filter = instances.Current;
                     pending = (bool)filter.GetPropertyValue("NextEnabled") != (bool)filter.GetPropertyValue("CurrentEnabled");
                 }
             }
@@ -219,7 +219,7 @@ internal unsafe partial class Module1
     {
         // Only the first byte of the record is read as its type.
         sbyte recordType = *(sbyte*)record;
-        return recordType != (sbyte)'B' && recordType != (sbyte)'E';
+        return recordType != 'B' && recordType != 'E';
     }
 
     internal static _sSformatRecord* GetSformatRecord(CSFormatTool* tool)
